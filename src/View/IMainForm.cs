@@ -16,6 +16,8 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.View
 
         MongoUserDetails MongoDBUserInfo { get; set; }
 
+        UUMUserDetails UUMUserInfo { get; set; }
+
         string ErrorMessage { get; set; }
 
         void ShowMessage(string message);
@@ -26,6 +28,11 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.View
         event EventHandler OnLoadRabbitMQDetails;
         event EventHandler OnLoadMongoDBDetails;
         event EventHandler OnLoadUUMDetails;
+
+        /* Events trigger to change the respective password */
+        event EventHandler OnChangeRabbitMQPassword;
+        event EventHandler OnChangeMongoDBPassword;
+        event EventHandler OnChangeUUMPassword;
     }
 
     /// <summary>

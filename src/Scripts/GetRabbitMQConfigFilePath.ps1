@@ -1,0 +1,2 @@
+. "$PSScriptRoot\ProvideRabbitMq.ps1"
+Write-Output "$env:RABBITMQ_BASE\rabbitmq.config"

@@ -1,0 +1,2 @@
+param([string]$Name, [string]$Value)
+& "$PSScriptRoot\WriteToEnvironmentWithoutEncryption.ps1" $Name $Value

@@ -1,0 +1,2 @@
+param([string]$Name, [string]$Value)
+[Environment]::SetEnvironmentVariable($Name, $Value, 'User')

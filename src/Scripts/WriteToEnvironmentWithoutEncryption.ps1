@@ -1,0 +1,2 @@
+param([string]$Name, [string]$Value)
+& "$PSScriptRoot\WriteToEnvironment.ps1" $Name $Value
