@@ -67,6 +67,8 @@ setup_host() {
     -keyout "$tls/key.pem" -out "$tls/cert.pem" 2>/dev/null
   openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:stub \
     -inkey "$tls/key.pem" -in "$tls/cert.pem" -out "$tls/server.pfx"
+  # cert-sync swaps a certificate for one of the same subject by adding, then removing that file.
+  rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$tls/cert.pem").0"
   cert-sync --quiet --user "$tls/cert.pem"
   local uum_password
   uum_password=$(csharp -r:"$root/src/bin/Debug/net48/CredentialChangeTool.exe" \
