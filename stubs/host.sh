@@ -23,7 +23,7 @@ setup_host() {
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb rabbitmq-server openssl
   fi
 
-  if [[ -f $STUB_HOST/mongodb.pid ]]; then kill "$(<"$STUB_HOST/mongodb.pid")" 2>/dev/null || true; fi
+  pkill -f MongoDbServer.exe && sleep 1 || true
   rm -rf "$STUB_HOST"
   local install=$STUB_HOST/install
   mkdir -p "$STUB_HOST/services" "$STUB_HOST/environment" "$install/RabbitMQ" "$install/MongoDB/bin" "$STUB_HOST/tls"
@@ -79,7 +79,6 @@ setup_host() {
     { "Username": "$UUM_OPERATOR", "Password": "$uum_password", "LastConnectStatus": 1, "LastConnectError": "Connected" } ] } } }
 JSON
   mono "$STUB_HOST/MongoDbServer/MongoDbServer.exe" "$STUB_HOST/mongodb-seed.json" "$tls/server.pfx" stub >"$STUB_HOST/mongodb.log" 2>&1 &
-  echo $! >"$STUB_HOST/mongodb.pid"
   local try
   for try in $(seq 30); do grep -q listening "$STUB_HOST/mongodb.log" && break; sleep 1; done
   grep -q listening "$STUB_HOST/mongodb.log"
