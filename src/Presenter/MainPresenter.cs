@@ -88,6 +88,7 @@ namespace Siemens.SiPass.Client.Monitoring.Presenter
 
         private void ChangeRabbitMQPassword(object sender, EventArgs e)
         {
+            _view.ErrorMessage = string.Empty;
             try
             {
                 if (!_rabbitMQModel.GetRabbitMQconfigFileAccess())
@@ -119,6 +120,7 @@ namespace Siemens.SiPass.Client.Monitoring.Presenter
 
         private void ChangeMongoDBPassword(object sender, EventArgs e)
         {
+            _view.ErrorMessage = string.Empty;
             try
             {
                 if (!_mongoDbModel.GetMongoDbConfigFileAccess())
@@ -145,6 +147,7 @@ namespace Siemens.SiPass.Client.Monitoring.Presenter
 
         private void ChangeUUMPassword(object sender, EventArgs e)
         {
+            _view.ErrorMessage = string.Empty;
             try
             {
                 if (_view.MongoDBUserInfo == null)
