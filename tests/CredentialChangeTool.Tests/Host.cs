@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
+using Siemens.SiPass.Client.Monitoring.Presenter;
 using Siemens.SiPass.Utility.CredentialChangeTool.Common;
 using Siemens.SiPass.Utility.CredentialChangeTool.Interfaces;
 using Siemens.SiPass.Utility.CredentialChangeTool.View;
@@ -27,6 +28,14 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
             var scriptHandle = new ScriptFileHandle();
             scriptHandle.ExtractScriptFiles();
             return scriptHandle;
+        }
+
+        public static FakeMainView LoadMainView()
+        {
+            var view = new FakeMainView();
+            new MainPresenter(view, ExtractScripts());
+            view.Load();
+            return view;
         }
 
         public static string Service(string name) => Path.Combine(Root, "services", name);

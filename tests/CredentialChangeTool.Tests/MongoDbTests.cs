@@ -4,7 +4,6 @@ using System.Linq;
 
 using MongoDB.Bson;
 using MongoDB.Driver;
-using Siemens.SiPass.Client.Monitoring.Presenter;
 using Siemens.SiPass.Utility.CredentialChangeTool.MongoDb;
 using Xunit;
 
@@ -13,14 +12,6 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
     public class MongoDbTests
     {
         private const string DatabaseUrl = "SISUITE_ACTIVITY_FEED_DB_URL";
-
-        private static FakeMainView LoadMainView()
-        {
-            var view = new FakeMainView();
-            new MainPresenter(view, Host.ExtractScripts());
-            view.Load();
-            return view;
-        }
 
         /// <summary>
         /// A new application name gives a new connection pool, so the password is checked anew.
@@ -33,13 +24,13 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
         [Fact]
         public void LoadShowsTheUserOfTheDatabaseUrl()
         {
-            Assert.Equal("dbuser", LoadMainView().MongoDBUserInfo.Username);
+            Assert.Equal("dbuser", Host.LoadMainView().MongoDBUserInfo.Username);
         }
 
         [Fact]
         public void MissingConfigFileShowsAnErrorAndChangesNothing()
         {
-            var view = LoadMainView();
+            var view = Host.LoadMainView();
             var url = File.ReadAllText(Host.Variable(DatabaseUrl));
             Host.ClearServicesLog();
             File.Move(Host.MongoDbConfig, Host.MongoDbConfig + ".moved");
@@ -60,7 +51,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
         [Fact]
         public void ChangeSetsANewDatabasePasswordStoresItAndHardensTheConfig()
         {
-            var view = LoadMainView();
+            var view = Host.LoadMainView();
             var oldUrl = view.MongoDBUserInfo.ConnectionString;
             Host.ClearServicesLog();
 

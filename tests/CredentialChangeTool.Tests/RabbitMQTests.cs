@@ -1,7 +1,6 @@
 using System.IO;
 
 using Microsoft.Win32;
-using Siemens.SiPass.Client.Monitoring.Presenter;
 using Xunit;
 
 namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
@@ -10,18 +9,10 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
     {
         private const string BrokerUrl = "SISUITE_ACTIVITY_FEED_BROKER_URL";
 
-        private static FakeMainView LoadMainView()
-        {
-            var view = new FakeMainView();
-            new MainPresenter(view, Host.ExtractScripts());
-            view.Load();
-            return view;
-        }
-
         [Fact]
         public void LoadShowsTheUserOfTheBrokerUrl()
         {
-            Assert.Equal("apiuser", LoadMainView().RabbitMQUserInfo.Username);
+            Assert.Equal("apiuser", Host.LoadMainView().RabbitMQUserInfo.Username);
         }
 
         [Fact]
@@ -35,7 +26,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
                 serverKey.SetValue("AdvantageDirectory", Path.Combine(Host.Root, "install-2.76"));
                 try
                 {
-                    Assert.Equal("olduser", LoadMainView().RabbitMQUserInfo.Username);
+                    Assert.Equal("olduser", Host.LoadMainView().RabbitMQUserInfo.Username);
                 }
                 finally
                 {
@@ -48,7 +39,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
         [Fact]
         public void MissingConfigFileShowsAnErrorAndChangesNothing()
         {
-            var view = LoadMainView();
+            var view = Host.LoadMainView();
             var url = File.ReadAllText(Host.Variable(BrokerUrl));
             Host.ClearServicesLog();
             File.Move(Host.RabbitMQConfig, Host.RabbitMQConfig + ".moved");
@@ -69,7 +60,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
         [Fact]
         public void ChangeSetsANewBrokerPasswordStoresItAndRestartsTheServices()
         {
-            var view = LoadMainView();
+            var view = Host.LoadMainView();
             var oldPassword = view.RabbitMQUserInfo.Password;
             Host.RabbitMQCtl("add_user", "guest", "guest");
             Host.ClearServicesLog();

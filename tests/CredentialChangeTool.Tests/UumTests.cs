@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 
-using Siemens.SiPass.Client.Monitoring.Presenter;
 using Siemens.SiPass.Utility.CredentialChangeTool.Uum;
 using Xunit;
 
@@ -9,18 +8,10 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
 {
     public class UumTests
     {
-        private static FakeMainView LoadMainView()
-        {
-            var view = new FakeMainView();
-            new MainPresenter(view, Host.ExtractScripts());
-            view.Load();
-            return view;
-        }
-
         [Fact]
         public void LoadShowsTheOperatorAndItsLastConnectStatus()
         {
-            var operatorInfo = LoadMainView().UUMUserInfo;
+            var operatorInfo = Host.LoadMainView().UUMUserInfo;
             Assert.Equal("uaaoperator", operatorInfo.Username);
             Assert.Equal(1, operatorInfo.LastConnectStatus);
             Assert.Equal("Connected", operatorInfo.LastConnectError);
@@ -29,7 +20,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
         [Fact]
         public void StoppedTomcatServiceShowsItsMessageAndChangesNothing()
         {
-            var view = LoadMainView();
+            var view = Host.LoadMainView();
             var storedPassword = new UumDbService(view.MongoDBUserInfo.ConnectionString).FetchUaaOperatorDetails().Password;
             Host.ClearServicesLog();
             File.WriteAllText(Host.Service("Tomcat_SiPassintegrated"), "STOPPED");
@@ -49,7 +40,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
         [Fact]
         public void ChangeStoresANewEncryptedPasswordAndRestartsTheUumServices()
         {
-            var view = LoadMainView();
+            var view = Host.LoadMainView();
             var oldPassword = view.UUMUserInfo.Password;
             Host.ClearServicesLog();
 
@@ -71,7 +62,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
             var encrypted = crypt.UaaOperatorDetailEncryption("Operator-Secret");
             Assert.NotEqual("Operator-Secret", encrypted);
             Assert.Equal("Operator-Secret", crypt.UaaOperatorDetailDecryption(encrypted));
-            Assert.False(new UumDbService(LoadMainView().MongoDBUserInfo.ConnectionString).UpdateUaaOperatorPasswordInDb("nobody", encrypted));
+            Assert.False(new UumDbService(Host.LoadMainView().MongoDBUserInfo.ConnectionString).UpdateUaaOperatorPasswordInDb("nobody", encrypted));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography;
 
 using Siemens.SiPass.Utility.CredentialChangeTool.Interfaces;
@@ -45,7 +46,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common.Model
         {
             var bytes = new byte[4];
             random.GetBytes(bytes);
-            return (int)(System.BitConverter.ToUInt32(bytes, 0) % (uint)count);
+            return (int)(BitConverter.ToUInt32(bytes, 0) % (uint)count);
         }
     }
 }
