@@ -18,6 +18,7 @@ export UUM_OPERATOR=uaaoperator UUM_PASSWORD=Operator-Seed-1
 
 setup_host() {
   set -e
+  local try
   if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v rabbitmqctl >/dev/null || ! command -v openssl >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb rabbitmq-server openssl
@@ -57,6 +58,7 @@ setup_host() {
   printf '%s' "mongodb://$DB_USER:$DB_PASSWORD@localhost:27017/$DB_NAME?tls=true" | base64 -w0 >"$STUB_HOST/environment/SISUITE_ACTIVITY_FEED_DB_URL"
 
   if ! rabbitmqctl -q status >/dev/null 2>&1; then rabbitmq-server -detached; fi
+  for try in $(seq 60); do rabbitmqctl -q await_startup >/dev/null 2>&1 && break; sleep 1; done
   rabbitmqctl -q await_startup
   rabbitmqctl -q delete_user "$BROKER_USER" >/dev/null 2>&1 || true
   rabbitmqctl -q add_user "$BROKER_USER" "$BROKER_PASSWORD"
@@ -79,7 +81,6 @@ setup_host() {
     { "Username": "$UUM_OPERATOR", "Password": "$uum_password", "LastConnectStatus": 1, "LastConnectError": "Connected" } ] } } }
 JSON
   mono "$STUB_HOST/MongoDbServer/MongoDbServer.exe" "$STUB_HOST/mongodb-seed.json" "$tls/server.pfx" stub >"$STUB_HOST/mongodb.log" 2>&1 &
-  local try
   for try in $(seq 30); do grep -q listening "$STUB_HOST/mongodb.log" && break; sleep 1; done
   grep -q listening "$STUB_HOST/mongodb.log"
   set +e
