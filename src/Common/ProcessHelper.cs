@@ -6,7 +6,7 @@ using log4net;
 namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
 {
     /// <summary>
-    /// Runs the tool's helper processes. Arguments and output carry passwords, so neither is logged.
+    /// Runs the tool's helper processes. Arguments and standard output carry passwords, so neither is logged.
     /// </summary>
     public class ProcessHelper
     {
