@@ -63,14 +63,17 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
                 }
                 // A missing key gives null here, which the catch turns into "SiPass Version Not
                 // found".
-                ptrRegistry = ptrRegistry.OpenSubKey(SIPASS_KEY_PATH);
+                using (var softwareKey = ptrRegistry)
+                    ptrRegistry = softwareKey.OpenSubKey(SIPASS_KEY_PATH);
                 string serverName = ptrRegistry.GetValue(SIPASS_SERVER_KEY) as String;
                 // If DefaultServer is not set, the path stays empty rather than throwing.
                 if (!string.IsNullOrEmpty(serverName))
                 {
-                    ptrRegistry = ptrRegistry.OpenSubKey(string.Format(@"ConnectToServer\{0}", serverName));
+                    using (var clientKey = ptrRegistry)
+                        ptrRegistry = clientKey.OpenSubKey(string.Format(@"ConnectToServer\{0}", serverName));
                     sLibraryPath = ptrRegistry.GetValue(SIPASS_INSTALL_DIR) as String;
                 }
+                ptrRegistry.Dispose();
             }
             catch (Exception)
             {

@@ -41,9 +41,11 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
             if (IsSecurityBlockMissing(lines))
                 return AddSecurityBlockWithoutAuthorization(lines);
 
-            // The first line anywhere in the file that contains "authorization:" is the one that
-            // gets rewritten.
-            var authorizationLine = lines.First(l => l.Contains("authorization:"));
+            // A block without the key first gets one, placed as when enforcing. The first line
+            // whose text after leading whitespace begins with "authorization:" is rewritten.
+            if (!DoesAuthorizationExist(lines))
+                CreateAuthorizationEnabled(lines);
+            var authorizationLine = lines.First(l => l.TrimStart().StartsWith("authorization:"));
             var authorizationLineIndex = lines.IndexOf(authorizationLine);
             // Everything after the first colon is dropped, including any trailing comment. For
             // example, "  authorization: enabled # x" becomes "  authorization: disabled".
@@ -60,9 +62,9 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
         /// <returns> returns lines as list</returns>
         internal static IEnumerable<string> ChangeAuthorizationEnabled(List<string> lines)
         {
-            // The first line containing "authorization:" is rewritten in the same way as when
-            // disabling, but with " enabled" after the colon.
-            var authorizationLine = lines.First(l => l.Contains("authorization:"));
+            // The first line whose text after leading whitespace begins with "authorization:" is
+            // rewritten in the same way as when disabling, but with " enabled" after the colon.
+            var authorizationLine = lines.First(l => l.TrimStart().StartsWith("authorization:"));
             var authorizationLineIndex = lines.IndexOf(authorizationLine);
             var newAuthorizationLine = $"{authorizationLine.Substring(0, authorizationLine.IndexOf(':') + 1)} enabled";
 
@@ -95,9 +97,9 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
         /// <returns>returns lines as a list</returns>
         private static IEnumerable<string> CreateBindIpWithLocalhost(List<string> lines)
         {
-            // This takes the first line containing "net:" after trimming, which the caller ensures
+            // This takes the first line that is "net:" after trimming, which the caller ensures
             // exists.
-            int netLineIndex = lines.FindIndex(line => line.Trim().Contains(@"net:"));
+            int netLineIndex = lines.FindIndex(line => line.Trim().Equals(@"net:"));
 
             if (netLineIndex + 1 < lines.Count)
             {
@@ -131,9 +133,9 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
         /// <returns>returns lines as list</returns>
         private static IEnumerable<string> CreateAuthorizationEnabled(List<string> lines)
         {
-            // This takes the first line containing "security:" after trimming, and is reached only
+            // This takes the first line that is "security:" after trimming, and is reached only
             // when a security line exists.
-            int securityLineIndex = lines.FindIndex(line => line.Trim().Contains(@"security:"));
+            int securityLineIndex = lines.FindIndex(line => line.Trim().Equals(@"security:"));
 
             if (securityLineIndex + 1 < lines.Count)
             {
@@ -162,7 +164,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
         /// <returns>returns lines as list</returns>
         private static IEnumerable<string> ChangeBindIpToLocalhost(List<string> lines)
         {
-            var bindIpLine = lines.First(l => l.Contains("bindIp:"));
+            var bindIpLine = lines.First(l => l.TrimStart().StartsWith("bindIp:"));
             var bindIpLineIndex = lines.IndexOf(bindIpLine);
 
             var newBindIp = $"{bindIpLine.Substring(0, bindIpLine.IndexOf(':') + 1)} 127.0.0.1";

@@ -49,7 +49,8 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
             using RegistryKey baseKey =
                 RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             // The subkey is looked up under HKLM\Software in the requested view.
-            keyExists = baseKey.OpenSubKey($@"Software\{softwareSubKey}") != null;
+            using RegistryKey subKey = baseKey.OpenSubKey($@"Software\{softwareSubKey}");
+            keyExists = subKey != null;
             
             return keyExists;
         }

@@ -86,6 +86,10 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
                 MongoDbConfigManager.SetBindIpToLocalhost(Lines("net:")));
             Assert.Equal(Lines("net:", "   bindIp: 127.0.0.1", "   port: 27017"),
                 MongoDbConfigManager.SetBindIpToLocalhost(Lines("net:", "   bindIp: 0.0.0.0", "   port: 27017")));
+            Assert.Equal(Lines("net:", "#  bindIp: 10.0.0.1", "  bindIp: 127.0.0.1"),
+                MongoDbConfigManager.SetBindIpToLocalhost(Lines("net:", "#  bindIp: 10.0.0.1", "  bindIp: 0.0.0.0")));
+            Assert.Equal(Lines("#net:", "", "net:", "  bindIp: 127.0.0.1", "  port: 27017"),
+                MongoDbConfigManager.SetBindIpToLocalhost(Lines("#net:", "", "net:", "  port: 27017")));
         }
 
         [Fact]
@@ -97,13 +101,19 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Tests
                 MongoDbConfigManager.EnforceAuthentication(Lines("security:", "    keyFile: k")));
             Assert.Equal(Lines("security:", "  authorization: enabled"),
                 MongoDbConfigManager.EnforceAuthentication(Lines("security:", "  authorization: disabled")));
+            Assert.Equal(Lines("security:", "#  authorization: disabled", "  authorization: enabled"),
+                MongoDbConfigManager.EnforceAuthentication(Lines("security:", "#  authorization: disabled", "  authorization: disabled")));
+            Assert.Equal(Lines("#security:", "", "security:", "  authorization: enabled", "  keyFile: k"),
+                MongoDbConfigManager.EnforceAuthentication(Lines("#security:", "", "security:", "  keyFile: k")));
         }
 
         [Fact]
-        public void ChangeAuthorizationDisabledAddsTheBlockOrRewritesTheKey()
+        public void ChangeAuthorizationDisabledAddsTheBlockInsertsTheKeyOrRewritesIt()
         {
             Assert.Equal(Lines("net:", "", "security:", "  authorization: disabled"),
                 MongoDbConfigManager.ChangeAuthorizationDisabled(Lines("net:")));
+            Assert.Equal(Lines("security:", "  authorization: disabled", "  keyFile: k"),
+                MongoDbConfigManager.ChangeAuthorizationDisabled(Lines("security:", "  keyFile: k")));
             Assert.Equal(Lines("security:", "  authorization: disabled"),
                 MongoDbConfigManager.ChangeAuthorizationDisabled(Lines("security:", "  authorization: enabled # x")));
         }
