@@ -97,18 +97,18 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
         {
             // An unknown resource name gives a null stream. The output file is then created empty
             // before the Length access throws.
-            using (Stream embededfileinputStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(manifestLocation + "." + sfileName))
+            using (Stream embeddedFileStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(manifestLocation + "." + sfileName))
             {
-                using (FileStream outputfileinputStream = new FileStream(Path.Combine(folderPath, sfileName), FileMode.Create))
+                using (FileStream outputFileStream = new FileStream(Path.Combine(folderPath, sfileName), FileMode.Create))
                 {
                     // Copies byte by byte for the stream's full length. A short read would write
                     // the cast -1 as 0xFF.
-                    for (int i = 0; i < embededfileinputStream.Length; i++)
+                    for (int i = 0; i < embeddedFileStream.Length; i++)
                     {
-                        outputfileinputStream.WriteByte((byte)embededfileinputStream.ReadByte());
+                        outputFileStream.WriteByte((byte)embeddedFileStream.ReadByte());
                     }
 
-                    outputfileinputStream.Close();
+                    outputFileStream.Close();
                 }
             }
         }
@@ -123,9 +123,9 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
             {
                 // Any existing Scripts folder beside the executable is deleted with all its
                 // contents before being recreated.
-                var assemblyFile = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                var assemblyFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                 scriptFolderName = "Scripts";
-                var temppath = Path.Combine(assemblyFile, scriptFolderName.ToString());
+                var temppath = Path.Combine(assemblyFolder, scriptFolderName);
                 if (Directory.Exists(temppath))
                     Directory.Delete(temppath, true);
 
