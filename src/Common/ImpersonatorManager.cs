@@ -44,7 +44,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
             return processHelper.RunProcessWithLog(startInfo);
         }
 
-        public string RunPowershellScriptAsAdmistrator(string powershellScript)
+        public string RunPowershellScriptAsAdministrator(string powershellScript)
         {
             var processHelper = new ProcessHelper();
             ProcessStartInfo startInfo = processHelper.CreateProcessStartInfo("powershell.exe", powershellScript);

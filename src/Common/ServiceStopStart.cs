@@ -48,7 +48,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
             }
         }
 
-        public void StartSiPassServices(string rabbitMQUseName)
+        public void StartSiPassServices(string rabbitMQUserName)
         {
             List<string> lstServiceForSiPassServices;
 
@@ -59,7 +59,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
                 lstServiceForSiPassServices = new List<string>(new[] { "RabbitMQ_SiPassintegrated", "RabbitMQ", "MongoDB_SiPassintegrated", "Tomcat_SiPassintegrated",
                         "SiPassServer", "SiPassintegratedWebUIAPI", "SiPassintegrated_SiveillanceUserManagement", "SiPassintegratedUUMInterface", "SiPassintegratedActivityFeedInterface", "ActivityFeedService",
                         "SiPassintegratedHRAPI", "SiPassIntegratedManagementStationAPI", "PacsManagementService", "Unified Area Monitoring" });
-                StartServices(lstServiceForSiPassServices, rabbitMQUseName);
+                StartServices(lstServiceForSiPassServices, rabbitMQUserName);
                 //Start Dynamic Dependent services
                 _servicehelper.StartServiceWithSc("AdvOPCServer", 10);
                 _servicehelper.StartServiceWithSc("DynamicUIService", 5);
@@ -71,14 +71,14 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
                 lstServiceForSiPassServices = new List<string>(new[] { "RabbitMQ_SiPassintegrated", "RabbitMQ", "MongoDB_SiPassintegrated", "Tomcat_SiPassintegrated","SiPassServer",
                     "SiPassintegratedWebUIAPI","SiveillanceUserManagementService", "SiPassintegratedUUMInterface", "SiPassintegratedActivityFeedInterface", "ActivityFeedService",
                     "SiPassintegratedHRAPI", "SiPassintegratedManagementStationAPI", "PacsManagementService", "Unified Area Monitoring" });
-                StartServices(lstServiceForSiPassServices, rabbitMQUseName);
+                StartServices(lstServiceForSiPassServices, rabbitMQUserName);
                 //Start Dynamic Dependent services
                 _servicehelper.StartServiceWithSc("AdvOPCServer", 10);
                 _servicehelper.StartServiceWithSc("DynamicUIService", 5);
             }
         }
 
-        private void StartServices(List<string> lstServiceForSiPassServices, string rabbitMQUseName)
+        private void StartServices(List<string> lstServiceForSiPassServices, string rabbitMQUserName)
         {
             for (int i = 0; i < lstServiceForSiPassServices.Count; i++)
             {
@@ -88,7 +88,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
                 if (service == "SiPassintegratedActivityFeedInterface" || service == "SiPassServer")
                 {
                     //Check RabbitMQ app is Running or not before starting services that depend on it
-                    CheckRabbitMQConnectivity(rabbitMQUseName);
+                    CheckRabbitMQConnectivity(rabbitMQUserName);
                 }
 
                 // Start Service
@@ -96,9 +96,9 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
             }
         }
 
-        private void CheckRabbitMQConnectivity(string rabbitMQUseName)
+        private void CheckRabbitMQConnectivity(string rabbitMQUserName)
         {
-            // Only RunPowershellScriptAsAdmistrator is called on this instance, and it does not
+            // Only RunPowershellScriptAsAdministrator is called on this instance, and it does not
             // use these credentials.
             var impersonatorManager = new ImpersonatorManager("test", "test");
             
@@ -107,10 +107,10 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Common
             // resolves against the current working directory.
             string GetStatusForRabbitMQServicePowershell = "-executionpolicy remotesigned " +
                                                              " -File .\\Scripts\\GetStatusForRabbitMQService.ps1 " +
-                                                             "\"" + (rabbitMQUseName ?? string.Empty).Replace("\"", string.Empty) + "\"";
+                                                             "\"" + (rabbitMQUserName ?? string.Empty).Replace("\"", string.Empty) + "\"";
 
             _logger.Info("Start check the rabbitmq app is started or not");
-            impersonatorManager.RunPowershellScriptAsAdmistrator(GetStatusForRabbitMQServicePowershell);
+            impersonatorManager.RunPowershellScriptAsAdministrator(GetStatusForRabbitMQServicePowershell);
             _logger.Info("End check the rabbitmq app is started or not");
         }
 

@@ -58,7 +58,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Interfaces
                 var status = RemoveRabbitMqGuestUserAndChangePasswordForSiPassAPIUser(rabbitMQUserDetails.Username, updatedRabbitMQUserPassword,serviceLogOnUserDetails.Username,serviceLogOnUserDetails.Password);
                 // Runs whatever the status, so the default instance loses its guest user even when
                 // the password change failed.
-                RemoveRabbitMqGuestUserFormDefaultInstance(serviceLogOnUserDetails.Username, serviceLogOnUserDetails.Password);
+                RemoveRabbitMqGuestUserFromDefaultInstance(serviceLogOnUserDetails.Username, serviceLogOnUserDetails.Password);
                 if(status == true)
                 {
                     ImpersonatorManager serviceImpersonatorManager = new ImpersonatorManager(serviceLogOnUserDetails.Username, serviceLogOnUserDetails.Password);
@@ -305,7 +305,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Interfaces
             ImpersonatorManager impersonatorManager = new ImpersonatorManager(serviceUserName, serviceUserPassword);
             var command = "-executionpolicy remotesigned  -File .\\" + _scriptHandle.ScriptFolderName + @"\RemoveRabbitMqGuestUserAndChangePasswordForSiPassAPIUser.ps1" + " " + rabbitMqUsername + " " + rabbitMqPassword;
             _logger.Info("Start change the password of apiuser for the rabbitmq_sipassintegrated instance");
-            var result = impersonatorManager.RunPowershellScriptAsAdmistrator(command);
+            var result = impersonatorManager.RunPowershellScriptAsAdministrator(command);
             _logger.Info("End change the password of apiuser for the rabbitmq_sipassintegrated instance");
             // Substring match. Any output without "Success" counts as failure and is logged.
             if (result.Contains("Success"))
@@ -318,12 +318,12 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Interfaces
         /// <summary>
         /// The script output is ignored, so a failed delete is not reported.
         /// </summary>
-        private void RemoveRabbitMqGuestUserFormDefaultInstance(string serviceUserName, string serviceUserPassword)
+        private void RemoveRabbitMqGuestUserFromDefaultInstance(string serviceUserName, string serviceUserPassword)
         {
             ImpersonatorManager impersonatorManager = new ImpersonatorManager(serviceUserName, serviceUserPassword);
             var command = "-executionpolicy remotesigned  -File .\\" + _scriptHandle.ScriptFolderName + @"\DeleteRabbitMqGuestUserForDefaultInstance.ps1" + " ";
             _logger.InfoFormat("Start delete the Guest user from default rabbitmq instance");
-            impersonatorManager.RunPowershellScriptAsAdmistrator(command);
+            impersonatorManager.RunPowershellScriptAsAdministrator(command);
             _logger.InfoFormat("End delete the Guest user from default rabbitmq instance");
         }
 
@@ -368,7 +368,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Interfaces
                 ImpersonatorManager impersonatormanager = new ImpersonatorManager("test", "test");
                 var command = "-executionpolicy remotesigned  -File .\\" + _scriptHandle.ScriptFolderName + @"\GetRabbitMQUserInfo.ps1" + " " + _rabbitMQUserName;
                 _logger.Info("Start check the user is available in the rabbitmq or not");
-                var result = impersonatormanager.RunPowershellScriptAsAdmistrator(command);
+                var result = impersonatormanager.RunPowershellScriptAsAdministrator(command);
                 _logger.InfoFormat("End check the user is available in the rabbitmq or not - Is UserFound:{0}", result);
                 if (result.Contains("Not"))
                     return false;
@@ -390,7 +390,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Interfaces
                 ImpersonatorManager impersonatormanager = new ImpersonatorManager("test", "test");
                 var command = "-executionpolicy remotesigned  -File .\\" + _scriptHandle.ScriptFolderName + @"\GetStatusForRabbitMQService.ps1" + " " + _rabbitMQUserName;
                 _logger.Info("Start check the rabbitmq app is started or not");
-                impersonatormanager.RunPowershellScriptAsAdmistrator(command);
+                impersonatormanager.RunPowershellScriptAsAdministrator(command);
                 _logger.Info("End check the rabbitmq app is started or not");
             }
             catch (Exception ex)
