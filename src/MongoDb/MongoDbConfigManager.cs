@@ -107,11 +107,11 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
                 // copies the indentation of the line after the header. For example, "    port:
                 // 27017" yields four spaces.
                 var spaces = @" +(?=\w)";
-                var nextLineAfter_Net = lines[netLineIndex + 1];
+                var nextLineAfterNet = lines[netLineIndex + 1];
                 
-                if (Regex.IsMatch(nextLineAfter_Net, spaces))
+                if (Regex.IsMatch(nextLineAfterNet, spaces))
                 {
-                    var indentationSpaces = Regex.Match(nextLineAfter_Net, spaces).Value;
+                    var indentationSpaces = Regex.Match(nextLineAfterNet, spaces).Value;
 
                     // Inserting right after the header makes bindIp the first child of the block.
                     lines.Insert(netLineIndex + 1, $"{indentationSpaces}bindIp: 127.0.0.1");

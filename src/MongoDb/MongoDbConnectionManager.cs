@@ -45,7 +45,7 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
         public bool ProbeAlive(string connectionString)
         {   
             var client = new MongoClient(connectionString.Trim());
-            var tempDb = client.GetDatabase("events");
+            client.GetDatabase("events");
             return true;
         }
 

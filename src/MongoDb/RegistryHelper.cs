@@ -45,14 +45,11 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.MongoDb
 
         private static bool CheckSubKeyExistsIn(RegistryView registryView, string softwareSubKey)
         {
-            bool keyExists;
             using RegistryKey baseKey =
                 RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             // The subkey is looked up under HKLM\Software in the requested view.
             using RegistryKey subKey = baseKey.OpenSubKey($@"Software\{softwareSubKey}");
-            keyExists = subKey != null;
-            
-            return keyExists;
+            return subKey != null;
         }
 
         /// <summary>
