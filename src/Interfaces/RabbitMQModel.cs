@@ -435,11 +435,6 @@ namespace Siemens.SiPass.Utility.CredentialChangeTool.Interfaces
                 {
                     _validation = null;
                 }
-
-                if (_validation != null)
-                {
-                    _validation = null;
-                }
             }
 
             _disposed = true;
